@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Database
+{
+    public class RemoteDatabase
+    {
+        private StreamReader Reader;
+        private StreamWriter Writer;
+        private TcpClient Client;
+        private LocalDatabase Database;
+        private IPEndPoint EndPoint;
+        public bool TryReconnect;
+
+        private static readonly JsonSerializer Serializer = new JsonSerializer()
+        {
+            Formatting = Formatting.None,
+        };
+
+        public RemoteDatabase() : this(new IPEndPoint(IPAddress.Loopback, 8080)) { }
+        public RemoteDatabase(IPEndPoint endPoint)
+        {
+            EndPoint = endPoint;
+            TryReconnect = true;
+            Database = new LocalDatabase();
+            Database.On("", OnDatabaseChanged);
+        }
+
+        internal RemoteDatabase(TcpClient client, LocalDatabase database)
+        {
+            Database = database;
+            Client = client;
+            Reader = new StreamReader(Client.GetStream());
+            Writer = new StreamWriter(Client.GetStream());
+        }
+
+        public void Close()
+        {
+            TryReconnect = false;
+            Client.Close();
+        }
+
+        private void Send(JObject packet)
+        {
+            try
+            {
+                Serializer.Serialize(Writer, packet);
+                Writer.WriteLine();
+                Writer.Flush();
+            }
+            catch
+            {
+            }
+        }
+
+        private void OnDatabaseChanged(IEnumerable<string> paths, object sender)
+        {
+            if (sender == this)
+            {
+                return;
+            }
+
+            if (paths.Contains(""))
+            {
+                paths = (Database.Get("") as JObject).Properties().Select(x => x.Name);
+            }
+
+            foreach (var path in paths)
+            {
+                try
+                {
+                    var packet = new JObject
+                    {
+                        ["action"] = "set",
+                        ["path"] = path,
+                        ["value"] = JToken.FromObject(Database.Get(path)),
+                    };
+                    Send(packet);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
+        }
+
+        private void HandleSet(JObject request)
+        {
+            var path = request["path"].ToObject<string>();
+            var value = request["value"];
+
+            if (path == null || value == null)
+            {
+                return;
+            }
+
+            Database.Set(path, value, this);
+        }
+
+        public async Task HandleAsync()
+        {
+            do
+            {
+                await Reconnect();
+                await HandleClientAsync();
+            }
+            while (TryReconnect);
+
+            /* just in case:
+             * we don't want to receive updates and keep a lot of objects in memory over time
+             * when we can no longer do anything about it */
+            Database.Callbacks.RemoveAll(x => x.Extra == OnDatabaseChanged);
+        }
+
+        private async Task HandleClientAsync()
+        {
+            while (Client.Connected)
+            {
+                try
+                {
+                    var response = await Reader.ReadLineAsync();
+                    if (response == null)
+                    {
+                        break;
+                    }
+
+                    if (string.IsNullOrEmpty(response))
+                    {
+                        continue;
+                    }
+
+                    var request = JObject.Parse(response);
+
+                    var action = (string)request["action"];
+                    switch (action)
+                    {
+                        case "on":
+                            Database.On((string)request["path"], OnDatabaseChanged);
+                            OnDatabaseChanged(new[] { (string)request["path"] }, null);
+                            break;
+                        case "off":
+                            Database.Off((string)request["path"], OnDatabaseChanged);
+                            break;
+                        case "set":
+                            HandleSet(request);
+                            break;
+                    }
+                }
+                catch
+                {
+                    continue;
+                }
+            }
+        }
+
+        private async Task Reconnect()
+        {
+            while (Client == null || !Client.Connected)
+            {
+                try
+                {
+                    Client = new TcpClient();
+                    await Client.ConnectAsync(EndPoint.Address, EndPoint.Port);
+
+                    Reader = new StreamReader(Client.GetStream());
+                    Writer = new StreamWriter(Client.GetStream());
+                }
+                catch
+                {
+                    Thread.Sleep(100); /* don't overwhelm the CPU */
+                    continue;
+                }
+            }
+
+            foreach (var path in Database.Callbacks.MinimumLocal(OnDatabaseChanged))
+            {
+                var packet = new JObject
+                {
+                    ["action"] = "on",
+                    ["path"] = path,
+                };
+                Send(packet);
+            }
+        }
+
+        public void On(string path, Action<IEnumerable<string>, object> action)
+        {
+            var packet = new JObject
+            {
+                ["action"] = "on",
+                ["path"] = path,
+            };
+            Send(packet);
+            Database.On(path, action);
+        }
+
+        public void Off(string path, Action<IEnumerable<string>, object> action)
+        {
+            var packet = new JObject
+            {
+                ["action"] = "off",
+                ["path"] = path,
+            };
+            Send(packet);
+            Database.Off(path, action);
+        }
+
+        public void Set(string path, JToken value) => Database.Set(path, value);
+
+        public bool Remove(string path) => Database.Remove(path);
+
+        public JToken Get(string path) => Database.Get(path);
+    }
+}
