@@ -77,6 +77,16 @@ namespace Database
             {
                 try
                 {
+                    if (Database.Get(path) == null)
+                    {
+                        Send(new JObject
+                        {
+                            ["action"] = "remove",
+                            ["path"] = path,
+                        });
+                        continue;
+                    }
+
                     var packet = new JObject
                     {
                         ["action"] = "set",
@@ -116,7 +126,10 @@ namespace Database
             /* just in case:
              * we don't want to receive updates and keep a lot of objects in memory over time
              * when we can no longer do anything about it */
-            Database.Callbacks.RemoveAll(x => x.Extra == OnDatabaseChanged);
+            lock (Database)
+            {
+                Database.Callbacks.RemoveAll(x => x.Extra == OnDatabaseChanged);
+            }
         }
 
         private async Task HandleClientAsync()
@@ -128,6 +141,7 @@ namespace Database
                     var response = await Reader.ReadLineAsync();
                     if (response == null)
                     {
+                        Client.Close();
                         break;
                     }
 
@@ -139,18 +153,27 @@ namespace Database
                     var request = JObject.Parse(response);
 
                     var action = (string)request["action"];
-                    switch (action)
+                    lock (Database)
                     {
-                        case "on":
-                            Database.On((string)request["path"], OnDatabaseChanged);
-                            OnDatabaseChanged(new[] { (string)request["path"] }, null);
-                            break;
-                        case "off":
-                            Database.Off((string)request["path"], OnDatabaseChanged);
-                            break;
-                        case "set":
-                            HandleSet(request);
-                            break;
+                        switch (action)
+                        {
+                            case "on":
+                                Database.On((string)request["path"], OnDatabaseChanged);
+                                if (Database.Get((string)request["path"]) != null)
+                                {
+                                    OnDatabaseChanged(new[] { (string)request["path"] }, null);
+                                }
+                                break;
+                            case "off":
+                                Database.Off((string)request["path"], OnDatabaseChanged);
+                                break;
+                            case "set":
+                                HandleSet(request);
+                                break;
+                            case "remove":
+                                Database.Remove((string)request["path"], this);
+                                break;
+                        }
                     }
                 }
                 catch
@@ -162,15 +185,12 @@ namespace Database
 
         private async Task Reconnect()
         {
-            while (Client == null || !Client.Connected)
+            while (TryReconnect && (Client == null || !Client.Connected))
             {
                 try
                 {
                     Client = new TcpClient();
                     await Client.ConnectAsync(EndPoint.Address, EndPoint.Port);
-
-                    Reader = new StreamReader(Client.GetStream());
-                    Writer = new StreamWriter(Client.GetStream());
                 }
                 catch
                 {
@@ -179,7 +199,30 @@ namespace Database
                 }
             }
 
-            foreach (var path in Database.Callbacks.MinimumLocal(OnDatabaseChanged))
+            if (!Client.Connected)
+            {
+                return;
+            }
+
+            lock (Database)
+            {
+                Reader = new StreamReader(Client.GetStream());
+                Writer = new StreamWriter(Client.GetStream());
+                foreach (var path in Database.Callbacks.MinimumLocal(OnDatabaseChanged))
+                {
+                    var packet = new JObject
+                    {
+                        ["action"] = "on",
+                        ["path"] = path,
+                    };
+                    Send(packet);
+                }
+            }
+        }
+
+        public void On(string path, Action<IEnumerable<string>, object> action)
+        {
+            lock (Database)
             {
                 var packet = new JObject
                 {
@@ -187,18 +230,8 @@ namespace Database
                     ["path"] = path,
                 };
                 Send(packet);
+                Database.On(path, action);
             }
-        }
-
-        public void On(string path, Action<IEnumerable<string>, object> action)
-        {
-            var packet = new JObject
-            {
-                ["action"] = "on",
-                ["path"] = path,
-            };
-            Send(packet);
-            Database.On(path, action);
         }
 
         public void Off(string path, Action<IEnumerable<string>, object> action)

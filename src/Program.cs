@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Database
+{
+    public static class Program
+    {
+        public static Task Main() => new DatabaseServer().Listen();
+    }
+}
