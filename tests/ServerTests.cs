@@ -35,87 +35,77 @@ namespace Database.Tests
             Assert.True(WaitUntil(() => (int)b.Get(path) == count));
         }
 
-        [Fact]
-        public async Task SetsReachSubscribersUntilOff()
+        /// <remarks>Runs body with a listening server and three clients, then closes them all</remarks>
+        private static async Task WithServer(Action<RemoteDatabase, RemoteDatabase, RemoteDatabase> body)
         {
             var server = new DatabaseServer();
             var listening = server.Listen();
             var a = new RemoteDatabase();
             var b = new RemoteDatabase();
             var c = new RemoteDatabase();
+            try
+            {
+                body(a, b, c);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                c.Close();
+                server.Stop();
+            }
+            await listening.WaitAsync(TimeSpan.FromSeconds(1));
+        }
+
+        [Fact]
+        public Task SetsReachSubscribersUntilOff() => WithServer((a, b, c) =>
+        {
             var senders = new ConcurrentQueue<object>();
             Action<IEnumerable<string>, object> onChat = (paths, sender) => senders.Enqueue(sender);
-            try
-            {
-                Start(a, b, "chat", onChat);
-                Assert.NotEmpty(senders);
-                Assert.All(senders, sender => Assert.Same(b, sender));
+            Start(a, b, "chat", onChat);
+            Assert.NotEmpty(senders);
+            Assert.All(senders, sender => Assert.Same(b, sender));
 
-                _ = c.HandleAsync();
-                c.On("chat", (paths, sender) => { });
-                Assert.True(WaitUntil(() => JToken.DeepEquals(a.Get("chat"), c.Get("chat"))));
+            c.HandleAsync();
+            c.On("chat", (paths, sender) => { });
+            Assert.True(WaitUntil(() => JToken.DeepEquals(a.Get("chat"), c.Get("chat"))));
 
-                /* B's "on" for "seen" is answered after its "off" is handled */
-                a.Set("seen", 1);
-                b.Off("chat", onChat);
-                b.On("seen", (paths, sender) => { });
-                Assert.True(WaitUntil(() => b.Get("seen") != null));
-                var received = senders.Count;
-                a.Set("chat", "bye");
-                a.Set("seen", 2);
-                Assert.True(WaitUntil(() => (int)b.Get("seen") == 2 && (string)c.Get("chat") == "bye"));
-                Assert.NotEqual("bye", (string)b.Get("chat"));
-                Assert.Equal(received, senders.Count);
-            }
-            finally
-            {
-                a.Close();
-                b.Close();
-                c.Close();
-                server.Stop();
-            }
-            await listening.WaitAsync(TimeSpan.FromSeconds(1));
-        }
+            /* B's "on" for "seen" is answered after its "off" is handled */
+            a.Set("seen", 1);
+            b.Off("chat", onChat);
+            b.On("seen", (paths, sender) => { });
+            Assert.True(WaitUntil(() => b.Get("seen") != null));
+            var received = senders.Count;
+            a.Set("chat", "bye");
+            a.Set("seen", 2);
+            Assert.True(WaitUntil(() => (int)b.Get("seen") == 2 && (string)c.Get("chat") == "bye"));
+            Assert.NotEqual("bye", (string)b.Get("chat"));
+            Assert.Equal(received, senders.Count);
+        });
 
         [Fact]
-        public async Task RemovalsReachSubscribers()
+        public Task RemovalsReachSubscribers() => WithServer((a, b, c) =>
         {
-            var server = new DatabaseServer();
-            var listening = server.Listen();
-            var a = new RemoteDatabase();
-            var b = new RemoteDatabase();
-            var c = new RemoteDatabase();
             var senders = new ConcurrentQueue<object>();
-            try
-            {
-                Start(a, b, "chat", (paths, sender) => senders.Enqueue(sender));
-                a.Set("chat", JObject.Parse("{'text':'hello','from':'ann'}"));
-                Assert.True(WaitUntil(() => b.Get("chat") is JObject));
+            Start(a, b, "chat", (paths, sender) => senders.Enqueue(sender));
+            a.Set("chat", JObject.Parse("{'text':'hello','from':'ann'}"));
+            Assert.True(WaitUntil(() => b.Get("chat") is JObject));
 
-                var received = senders.Count;
-                Assert.True(a.Remove("chat/from"));
-                Assert.True(WaitUntil(() => b.Get("chat/from") == null && senders.Count > received));
+            var received = senders.Count;
+            Assert.True(a.Remove("chat/from"));
+            Assert.True(WaitUntil(() => b.Get("chat/from") == null && senders.Count > received));
 
-                /* C has no value when the server asks it "on" for B's "chat": it must not wipe the server's */
-                _ = c.HandleAsync();
-                c.On("chat", (paths, sender) => { });
-                Assert.True(WaitUntil(() => c.Get("chat") is JObject));
-                c.Set("chat/text", "bye");
-                Assert.True(WaitUntil(() => (string)b.Get("chat/text") == "bye"));
+            /* C has no value when the server asks it "on" for B's "chat": it must not wipe the server's */
+            c.HandleAsync();
+            c.On("chat", (paths, sender) => { });
+            Assert.True(WaitUntil(() => c.Get("chat") is JObject));
+            c.Set("chat/text", "bye");
+            Assert.True(WaitUntil(() => (string)b.Get("chat/text") == "bye"));
 
-                Assert.True(a.Remove("chat"));
-                Assert.True(WaitUntil(() => b.Get("chat") == null && c.Get("chat") == null));
-                Assert.All(senders, sender => Assert.Same(b, sender));
-            }
-            finally
-            {
-                a.Close();
-                b.Close();
-                c.Close();
-                server.Stop();
-            }
-            await listening.WaitAsync(TimeSpan.FromSeconds(1));
-        }
+            Assert.True(a.Remove("chat"));
+            Assert.True(WaitUntil(() => b.Get("chat") == null && c.Get("chat") == null));
+            Assert.All(senders, sender => Assert.Same(b, sender));
+        });
 
         [Fact]
         public async Task DroppedConnectionIsMadeAgainUntilClose()
