@@ -29,7 +29,7 @@ namespace Database
                     throw new InvalidOperationException("Object at '' is a collection but the key '' is a" +
                                                         " string");
                 }
-                return collection[index];
+                return collection.Count > index ? collection[index] : null;
             }
 
             throw new InvalidOperationException("Object is not a collection but the key '' is not empty");

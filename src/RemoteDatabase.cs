@@ -19,6 +19,7 @@ namespace Database
         private LocalDatabase Database;
         private IPEndPoint EndPoint;
         public bool TryReconnect;
+        private Task Sending = Task.CompletedTask;
 
         private static readonly JsonSerializer Serializer = new JsonSerializer()
         {
@@ -45,20 +46,26 @@ namespace Database
         public void Close()
         {
             TryReconnect = false;
+            Sending.Wait();
             Client.Close();
         }
 
+        /// <remarks>Writes after the packets sent before it, without waiting: the caller may hold the lock</remarks>
         private void Send(JObject packet)
         {
-            try
+            var writer = Writer;
+            Sending = Sending.ContinueWith(task =>
             {
-                Serializer.Serialize(Writer, packet);
-                Writer.WriteLine();
-                Writer.Flush();
-            }
-            catch
-            {
-            }
+                try
+                {
+                    Serializer.Serialize(writer, packet);
+                    writer.WriteLine();
+                    writer.Flush();
+                }
+                catch
+                {
+                }
+            });
         }
 
         private void OnDatabaseChanged(IEnumerable<string> paths, object sender)
@@ -72,6 +79,9 @@ namespace Database
             {
                 paths = (Database.Get("") as JObject).Properties().Select(x => x.Name);
             }
+
+            /* the items after a removed one move up: send their whole array */
+            paths = paths.Select(x => Database.Get(Path.GetDirectoryName(x)) is JArray ? Path.GetDirectoryName(x) : x);
 
             foreach (var path in paths)
             {
@@ -236,19 +246,40 @@ namespace Database
 
         public void Off(string path, Action<IEnumerable<string>, object> action)
         {
-            var packet = new JObject
+            lock (Database)
             {
-                ["action"] = "off",
-                ["path"] = path,
-            };
-            Send(packet);
-            Database.Off(path, action);
+                var packet = new JObject
+                {
+                    ["action"] = "off",
+                    ["path"] = path,
+                };
+                Send(packet);
+                Database.Off(path, action);
+            }
         }
 
-        public void Set(string path, JToken value) => Database.Set(path, value);
+        public void Set(string path, JToken value)
+        {
+            lock (Database)
+            {
+                Database.Set(path, value);
+            }
+        }
 
-        public bool Remove(string path) => Database.Remove(path);
+        public bool Remove(string path)
+        {
+            lock (Database)
+            {
+                return Database.Remove(path);
+            }
+        }
 
-        public JToken Get(string path) => Database.Get(path);
+        public JToken Get(string path)
+        {
+            lock (Database)
+            {
+                return Database.Get(path);
+            }
+        }
     }
 }

@@ -20,6 +20,7 @@ namespace Database.Tests
             Assert.Equal("two", (string)database.Get("list/1"));
             Assert.True(database.Remove("list/0"));
             Assert.Equal("two", (string)database.Get("list/0"));
+            Assert.Null(database.Get("list/2"));
             Assert.True(database.Remove("users/ann"));
             Assert.Null(database.Get("users/ann"));
             Assert.False(database.Remove("users/ann"));

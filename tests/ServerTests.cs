@@ -49,10 +49,10 @@ namespace Database.Tests
             }
             finally
             {
+                server.Stop();
                 a.Close();
                 b.Close();
                 c.Close();
-                server.Stop();
             }
             await listening.WaitAsync(TimeSpan.FromSeconds(1));
         }
@@ -81,6 +81,23 @@ namespace Database.Tests
             Assert.True(WaitUntil(() => (int)b.Get("seen") == 2 && (string)c.Get("chat") == "bye"));
             Assert.NotEqual("bye", (string)b.Get("chat"));
             Assert.Equal(received, senders.Count);
+
+            /* C's Off runs while C's receive loop is in a callback: the callbacks after it are still called */
+            var inside = false;
+            var offReturned = false;
+            Action<IEnumerable<string>, object> first = (paths, sender) =>
+            {
+                inside = true;
+                SpinWait.SpinUntil(() => offReturned, 200);
+            };
+            var after = new ConcurrentQueue<object>();
+            c.On("chat", first);
+            c.On("chat", (paths, sender) => after.Enqueue(sender));
+            a.Set("chat", "typing");
+            Assert.True(WaitUntil(() => inside));
+            c.Off("chat", first);
+            offReturned = true;
+            Assert.True(WaitUntil(() => !after.IsEmpty));
         });
 
         [Fact]
@@ -88,12 +105,16 @@ namespace Database.Tests
         {
             var senders = new ConcurrentQueue<object>();
             Start(a, b, "chat", (paths, sender) => senders.Enqueue(sender));
-            a.Set("chat", JObject.Parse("{'text':'hello','from':'ann'}"));
+            a.Set("chat", JObject.Parse("{'text':'hello','from':'ann','seen':[1,2]}"));
             Assert.True(WaitUntil(() => b.Get("chat") is JObject));
 
             var received = senders.Count;
             Assert.True(a.Remove("chat/from"));
             Assert.True(WaitUntil(() => b.Get("chat/from") == null && senders.Count > received));
+
+            /* the items after a removed one move up */
+            Assert.True(a.Remove("chat/seen/0"));
+            Assert.True(WaitUntil(() => JToken.DeepEquals(new JArray(2), b.Get("chat/seen"))));
 
             /* C has no value when the server asks it "on" for B's "chat": it must not wipe the server's */
             c.HandleAsync();
