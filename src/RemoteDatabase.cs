@@ -148,19 +148,19 @@ namespace Database
             {
                 try
                 {
-                    var response = await Reader.ReadLineAsync();
-                    if (response == null)
+                    var line = await Reader.ReadLineAsync();
+                    if (line == null)
                     {
                         Client.Close();
                         break;
                     }
 
-                    if (string.IsNullOrEmpty(response))
+                    if (string.IsNullOrEmpty(line))
                     {
                         continue;
                     }
 
-                    var request = JObject.Parse(response);
+                    var request = JObject.Parse(line);
 
                     var action = (string)request["action"];
                     lock (Database)
